@@ -18,7 +18,7 @@ sealed class CalendarDesktopNotices(CalendarNoticeState? state = null, Func<stri
 	internal static string Activation(string epoch, string key)=>"jaltarel-mail-calendar://open/"+epoch+"/"+key;
 	internal static (string Epoch, string Key) ActivationKey(string uri)
 	{
-		Match match=Regex.Match(uri,@"\Ablnk-mail-calendar://open/([a-f0-9]{32})/([a-f0-9]{64})\z",RegexOptions.CultureInvariant);
+		Match match=Regex.Match(uri,@"\Ajaltarel-mail-calendar://open/([a-f0-9]{32})/([a-f0-9]{64})\z",RegexOptions.CultureInvariant);
 		if(!match.Success) throw new DesktopFailure("calendar_notice_invalid"); return (match.Groups[1].Value,match.Groups[2].Value);
 	}
 	internal async Task<object> Status(string owner)
@@ -42,7 +42,7 @@ sealed class CalendarDesktopNotices(CalendarNoticeState? state = null, Func<stri
 		// epoch and Seen list.
 		var stamp=Stamp(); using(var api=new CalendarNoticeApi()) await api.Validate(owner,stamp); CalendarDesktopRuntime.Register(); if(await CalendarToast.Invoke("status",null,null,"calendar")!="0"){await using(await storage.Lock("calendar-state")){if(stamp!=Stamp())throw new DesktopFailure("calendar_session_changed");var at=clock();storage.Write("state",new CalendarDesktopState(owner,stamp,Guid.NewGuid().ToString("N"),false,false,at,at,DesktopEnvironment.TimeZoneId(),[],"calendar_notifications_blocked"));}return new{Enabled=false,Permitted=false,Issue="calendar_notifications_blocked"};} await using(await storage.Lock("calendar-state")){if(stamp!=Stamp())throw new DesktopFailure("calendar_session_changed");var state=storage.Read<CalendarDesktopState>("state");var at=clock();if(state==null||state.Owner!=owner||state.Stamp!=stamp||!state.Enabled)storage.Write("state",new CalendarDesktopState(owner,stamp,Guid.NewGuid().ToString("N"),true,false,at,at,DesktopEnvironment.TimeZoneId(),[],""));}CalendarDesktopRuntime.SetStartup(true);await Restart();return await Status(owner);
 	}
-	internal async Task<object> Preview(string owner,bool? enabled){GoogleVault.Owner(owner);await using(await storage.Lock("calendar-state")){var state=storage.Read<CalendarDesktopState>("state");if(state==null||state.Owner!=owner||state.Stamp!=Stamp())return new{Enabled=false,Permitted=true,Issue=""};if(enabled!=null)storage.Write("state",state with{Preview=enabled.Value});if(enabled==null)return new{Enabled=state.Preview,Permitted=true,Issue=""};}await CalendarToast.Invoke("clear",null,null,"calendar");return new{Enabled=enabled.Value,Permitted=true,Issue=""};}
+	internal async Task<object> Preview(string owner,bool? enabled=null){GoogleVault.Owner(owner);await using(await storage.Lock("calendar-state")){var state=storage.Read<CalendarDesktopState>("state");if(state==null||state.Owner!=owner||state.Stamp!=Stamp())return new{Enabled=false,Permitted=true,Issue=""};if(enabled!=null)storage.Write("state",state with{Preview=enabled.Value});if(enabled==null)return new{Enabled=state.Preview,Permitted=true,Issue=""};}await CalendarToast.Invoke("clear",null,null,"calendar");return new{Enabled=enabled.Value,Permitted=true,Issue=""};}
 	internal async Task Restart()
 	{
 		// A new epoch is written and the heartbeat is cleared before the worker starts. A worker

@@ -5,6 +5,7 @@ using Ical.Net.Evaluation;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Calendar = Ical.Net.Calendar;
 
 namespace Mail.Desktop;
 

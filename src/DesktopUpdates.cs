@@ -106,7 +106,7 @@ internal static partial class DesktopUpdates
         }
     }
 
-    public static async Task<object> Install(bool launch)
+    public static async Task<object> Install(bool launch = false)
     {
         Directory.CreateDirectory(Root);
         using var install = await Lock();
@@ -286,3 +286,8 @@ internal static partial class DesktopUpdates
         Process.Start(new ProcessStartInfo(Path.Combine(directory, LauncherExecutable)) { UseShellExecute = false, WorkingDirectory = directory });
     }
 }
+
+/// <summary>
+/// The signed manifest's payload; Files maps each path in the archive to its SHA-256 hex.
+/// </summary>
+internal sealed record WindowsRelease(string Version, int BuildNumber, long Bytes, string Sha256, string Url, Dictionary<string, string> Files);

@@ -38,7 +38,7 @@ static void Register(){
 	command.SetValue("",expectedCommand);
 }
 internal static (string Epoch,string Key) ActivationKey(string uri){
-	var match=Regex.Match(uri,@"\Ablnk-mail-notes://open/([a-f0-9]{32})/([a-f0-9]{64})\z");
+	var match=Regex.Match(uri,@"\Ajaltarel-mail-notes://open/([a-f0-9]{32})/([a-f0-9]{64})\z");
 	if(!match.Success)throw new DesktopFailure("notes_notice_invalid");
 	return (match.Groups[1].Value,match.Groups[2].Value);
 }

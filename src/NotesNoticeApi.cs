@@ -111,3 +111,13 @@ sealed class NotesNoticeApi : IDisposable {
 
   public void Dispose() => http.Dispose();
 }
+
+/// <summary>
+/// A due reminder. Its key hashes the id with the due time, so a moved reminder is a new one.
+/// </summary>
+internal sealed record NotesDue(string Id, DateTimeOffset At) {
+  internal string Key => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(
+    System.Text.Encoding.UTF8.GetBytes(Id + "|" + At.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture))));
+}
+internal sealed record NotesNoticeState(string Owner, string Stamp, string User, string Token, string Epoch, DateTimeOffset From, List<NotesDue> Seen, string Issue = "", DateTimeOffset? Heartbeat = null);
+internal sealed record NotesPending(string Owner, string Stamp, string User, NotesDue Target, DateTimeOffset Expires);

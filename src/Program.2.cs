@@ -168,7 +168,7 @@ internal static class Program
         // on a half-written session. They are always taken in the same order, calendar first and
         // then notes.
         await using (var guard = await new CalendarNoticeState().Lock("calendar-state"))
-        await using (var noteGuard = await new CalendarNoticeState(purpose: "notes").Lock("calendar-state"))
+        await using (var noteGuard = await new CalendarNoticeState(scope: "notes").Lock("calendar-state"))
             result = action();
         // Cleanup runs only after both locks are released. The notes and calendar cleanups are
         // tried separately, so a failure in one does not skip the other or undo the session change

@@ -38,6 +38,20 @@ internal static class OrganizerFileExport
         { throw new DesktopFailure("export_session_changed"); }
     }
     internal static string CurrentStamp() => Stamp(SessionVault.Read(), DateTimeOffset.UtcNow);
+    /// <summary>
+    /// An export is saved only under the session it began in, and only as a file in an existing
+    /// folder, written beside the target and moved over it.
+    /// </summary>
+    internal static object? Save(string? path, byte[] bytes, string? stamp)
+    {
+        if (stamp != CurrentStamp()) throw new DesktopFailure("export_session_changed");
+        if (path is null || !Path.IsPathFullyQualified(path) || Path.GetFileName(path).Length == 0 || !Directory.Exists(Path.GetDirectoryName(path)))
+            throw new DesktopFailure("export_file_invalid");
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try { File.WriteAllBytes(temporary, bytes); File.Move(temporary, path, overwrite: true); }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        return null;
+    }
 }
 
 internal sealed class OutboundVault

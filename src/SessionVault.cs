@@ -1,0 +1,55 @@
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Mail.Desktop;
+
+/// <summary>
+/// The app's session, kept as one DPAPI file of the current user beside the reminder state.
+/// </summary>
+internal static class SessionVault
+{
+    private const string Purpose = "jaltarel-mail.session.v1";
+    private static string File => Path.Combine(CalendarNoticeState.DefaultRoot, "session.dpapi");
+
+    internal static string? Read()
+    {
+        if (!System.IO.File.Exists(File)) return null;
+        var plain = Protect(System.IO.File.ReadAllBytes(File), newline: true, Purpose);
+        try { return Encoding.UTF8.GetString(plain); } finally { Array.Clear(plain); }
+    }
+
+    /// <summary>
+    /// The same 128 KiB that OrganizerFileExport.Stamp reads at most.
+    /// </summary>
+    internal static object? Write(string? value)
+    {
+        if (value is null || value.Length > 128 * 1024) throw new DesktopFailure("session_invalid");
+        Directory.CreateDirectory(CalendarNoticeState.DefaultRoot);
+        var plain = Encoding.UTF8.GetBytes(value);
+        // A unique temporary name and an overwriting move, as CalendarNoticeState.Write does, so a
+        // reader sees the old session or the whole new one.
+        var temporary = File + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try { System.IO.File.WriteAllBytes(temporary, Protect(plain, newline: false, Purpose)); System.IO.File.Move(temporary, File, true); }
+        finally { Array.Clear(plain); if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
+        return null;
+    }
+
+    internal static object? Clear()
+    {
+        System.IO.File.Delete(File);
+        return null;
+    }
+
+    /// <summary>
+    /// DPAPI for the current user with the purpose as entropy, so data protected for one purpose
+    /// cannot be read as another. Every caller names the direction newline: false protects, true
+    /// unprotects.
+    /// </summary>
+    internal static byte[] Protect(byte[] value, bool newline, string purpose)
+    {
+        var entropy = Encoding.UTF8.GetBytes(purpose);
+        return newline
+            ? ProtectedData.Unprotect(value, entropy, DataProtectionScope.CurrentUser)
+            : ProtectedData.Protect(value, entropy, DataProtectionScope.CurrentUser);
+    }
+}
