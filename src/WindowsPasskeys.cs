@@ -18,7 +18,7 @@ internal static class WindowsPasskeys
     const int UserIdMaximum = 64;
 
     internal sealed record Creation(string Challenge, string RpId, string RpName, byte[] UserId, string UserName, string UserDisplayName, int[] Algorithms,
-        uint Timeout, byte[][] Exclude, uint Attachment, uint UserVerification, uint Attestation);
+        uint Timeout, byte[][] Exclude, uint Attachment, bool ResidentKey, uint UserVerification, uint Attestation);
     internal sealed record Request(string Challenge, string RpId, uint Timeout, byte[][] Allow, uint UserVerification);
 
     internal static object? Create(string? json) => Make(ParseCreation(json));
@@ -42,7 +42,10 @@ internal static class WindowsPasskeys
         // the WebAuthn default (any attachment, user verification preferred, no attestation).
         return new Creation(challenge, RpId(Text(rp, "id")), Text(rp, "name"), userId, Text(user, "name"), Text(user, "displayName"), algorithms,
             Timeout(root), Descriptors(root, "excludeCredentials"),
-            Choice(selection, "authenticatorAttachment", 0, "platform", "cross-platform"), Choice(selection, "userVerification", 2, "required", "preferred", "discouraged"),
+            Choice(selection, "authenticatorAttachment", 0, "platform", "cross-platform"),
+            // A passkey is a discoverable credential: residentKey "required", or the older flag.
+            Optional(selection, "residentKey", out var resident) ? resident.GetString() == "required" : Optional(selection, "requireResidentKey", out var require) && require.GetBoolean(),
+            Choice(selection, "userVerification", 2, "required", "preferred", "discouraged"),
             Choice(root, "attestation", 1, "none", "indirect", "direct"));
     });
 
@@ -123,7 +126,7 @@ internal static class WindowsPasskeys
         var makeOptions = new MakeOptions
         {
             Version = 1, TimeoutMilliseconds = options.Timeout, CredentialList = native.CredentialList(options.Exclude, publicKey),
-            AuthenticatorAttachment = options.Attachment, UserVerificationRequirement = options.UserVerification, AttestationConveyancePreference = options.Attestation
+            AuthenticatorAttachment = options.Attachment, RequireResidentKey = options.ResidentKey ? 1 : 0, UserVerificationRequirement = options.UserVerification, AttestationConveyancePreference = options.Attestation
         };
         var client = native.ClientData(clientData);
         nint result = 0;
