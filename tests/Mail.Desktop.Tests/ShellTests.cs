@@ -28,7 +28,7 @@ public class ShellTests
 
             var outside = Path.Combine(root, "outside.pdf");
             File.WriteAllText(outside, "");
-            foreach (var path in new[] { outside, first, Path.GetTempFileName() })
+            foreach (var path in new[] { outside, first, typeof(ShellTests).Assembly.Location })
                 Assert.Equal("attachment_invalid", Assert.Throws<DesktopFailure>(() => files.Open(path)).Code);
         }
         finally { Directory.Delete(root, true); }
