@@ -84,38 +84,24 @@ internal sealed class GoogleVault(string? directory = null)
             catch (IOException) when (DateTimeOffset.UtcNow < until) { await Task.Delay(100); }
     }
 
-    internal string? Read(string owner, string key) => Load(PathFor(owner, key, ".dpapi"), Purpose(owner, key));
-    internal void Write(string owner, string key, string value) => Store(PathFor(owner, key, ".dpapi"), Purpose(owner, key), value);
+    internal string? Read(string owner, string key) => SessionVault.Load(PathFor(owner, key, ".dpapi"), Purpose(owner, key));
+    internal void Write(string owner, string key, string value) => SessionVault.Store(PathFor(owner, key, ".dpapi"), Purpose(owner, key), value);
     internal void Delete(string owner, string key) => File.Delete(PathFor(owner, key, ".dpapi"));
 
     /// <summary>
     /// The app's list of linked accounts, kept as given; its file name is no hash, so it never
     /// meets a grant's.
     /// </summary>
-    internal string? AccountsRead(string? owner) => Load(Path.Combine(root, Owner(owner), "accounts.dpapi"), Purpose(Owner(owner), "accounts"));
+    internal string? AccountsRead(string? owner)
+    {
+        owner = Owner(owner);
+        return SessionVault.Load(Path.Combine(root, owner, "accounts.dpapi"), Purpose(owner, "accounts"));
+    }
     internal void AccountsWrite(string? owner, string? value)
     {
         owner = Owner(owner);
         if (value is null || value.Length > 64 * 1024) throw new DesktopFailure("google_accounts_invalid");
         Directory.CreateDirectory(Path.Combine(root, owner));
-        Store(Path.Combine(root, owner, "accounts.dpapi"), Purpose(owner, "accounts"), value);
-    }
-
-    private static string? Load(string path, string purpose)
-    {
-        if (!File.Exists(path)) return null;
-        var plain = SessionVault.Protect(File.ReadAllBytes(path), newline: true, purpose);
-        try { return Encoding.UTF8.GetString(plain); } finally { Array.Clear(plain); }
-    }
-
-    /// <summary>
-    /// Written beside the target and moved over it, so a reader sees the old value or the new one.
-    /// </summary>
-    private static void Store(string path, string purpose, string value)
-    {
-        var plain = Encoding.UTF8.GetBytes(value);
-        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try { File.WriteAllBytes(temporary, SessionVault.Protect(plain, newline: false, purpose)); File.Move(temporary, path, true); }
-        finally { Array.Clear(plain); if (File.Exists(temporary)) File.Delete(temporary); }
+        SessionVault.Store(Path.Combine(root, owner, "accounts.dpapi"), Purpose(owner, "accounts"), value);
     }
 }

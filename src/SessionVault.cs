@@ -11,12 +11,7 @@ internal static class SessionVault
     private const string Purpose = "jaltarel-mail.session.v1";
     private static string File => Path.Combine(CalendarNoticeState.DefaultRoot, "session.dpapi");
 
-    internal static string? Read()
-    {
-        if (!System.IO.File.Exists(File)) return null;
-        var plain = Protect(System.IO.File.ReadAllBytes(File), newline: true, Purpose);
-        try { return Encoding.UTF8.GetString(plain); } finally { Array.Clear(plain); }
-    }
+    internal static string? Read() => Load(File, Purpose);
 
     /// <summary>
     /// The same 128 KiB that OrganizerFileExport.Stamp reads at most.
@@ -25,12 +20,7 @@ internal static class SessionVault
     {
         if (value is null || value.Length > 128 * 1024) throw new DesktopFailure("session_invalid");
         Directory.CreateDirectory(CalendarNoticeState.DefaultRoot);
-        var plain = Encoding.UTF8.GetBytes(value);
-        // A unique temporary name and an overwriting move, as CalendarNoticeState.Write does, so a
-        // reader sees the old session or the whole new one.
-        var temporary = File + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try { System.IO.File.WriteAllBytes(temporary, Protect(plain, newline: false, Purpose)); System.IO.File.Move(temporary, File, true); }
-        finally { Array.Clear(plain); if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
+        Store(File, Purpose, value);
         return null;
     }
 
@@ -38,6 +28,26 @@ internal static class SessionVault
     {
         System.IO.File.Delete(File);
         return null;
+    }
+
+    /// <summary>A protected text file, or null when there is none.</summary>
+    internal static string? Load(string path, string purpose)
+    {
+        if (!System.IO.File.Exists(path)) return null;
+        var plain = Protect(System.IO.File.ReadAllBytes(path), newline: true, purpose);
+        try { return Encoding.UTF8.GetString(plain); } finally { Array.Clear(plain); }
+    }
+
+    /// <summary>
+    /// A unique temporary name and an overwriting move, as CalendarNoticeState.Write does, so a
+    /// reader sees the old value or the whole new one.
+    /// </summary>
+    internal static void Store(string path, string purpose, string value)
+    {
+        var plain = Encoding.UTF8.GetBytes(value);
+        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try { System.IO.File.WriteAllBytes(temporary, Protect(plain, newline: false, purpose)); System.IO.File.Move(temporary, path, true); }
+        finally { Array.Clear(plain); if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
     }
 
     /// <summary>
