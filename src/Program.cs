@@ -47,9 +47,7 @@ internal static class OrganizerFileExport
         if (stamp != CurrentStamp()) throw new DesktopFailure("export_session_changed");
         if (path is null || !Path.IsPathFullyQualified(path) || Path.GetFileName(path).Length == 0 || !Directory.Exists(Path.GetDirectoryName(path)))
             throw new DesktopFailure("export_file_invalid");
-        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try { File.WriteAllBytes(temporary, bytes); File.Move(temporary, path, overwrite: true); }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        SessionVault.Replace(path, bytes);
         return null;
     }
 }

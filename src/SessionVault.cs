@@ -38,16 +38,22 @@ internal static class SessionVault
         try { return Encoding.UTF8.GetString(plain); } finally { Array.Clear(plain); }
     }
 
-    /// <summary>
-    /// A unique temporary name and an overwriting move, as CalendarNoticeState.Write does, so a
-    /// reader sees the old value or the whole new one.
-    /// </summary>
     internal static void Store(string path, string purpose, string value)
     {
         var plain = Encoding.UTF8.GetBytes(value);
+        try { Replace(path, Protect(plain, newline: false, purpose)); }
+        finally { Array.Clear(plain); }
+    }
+
+    /// <summary>
+    /// A unique temporary name and an overwriting move, as CalendarNoticeState.Write does, so a
+    /// reader sees the old file or the whole new one.
+    /// </summary>
+    internal static void Replace(string path, byte[] bytes)
+    {
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try { System.IO.File.WriteAllBytes(temporary, Protect(plain, newline: false, purpose)); System.IO.File.Move(temporary, path, true); }
-        finally { Array.Clear(plain); if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
+        try { System.IO.File.WriteAllBytes(temporary, bytes); System.IO.File.Move(temporary, path, true); }
+        finally { if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
     }
 
     /// <summary>
