@@ -173,7 +173,7 @@ internal sealed class OutboundVault
         string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            byte[] protectedBytes = SessionVault.Protect(bytes, newline: false, Purpose(owner, id, kind));
+            byte[] protectedBytes = SessionVault.Protect(bytes, unprotect: false, Purpose(owner, id, kind));
             using (FileStream target = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 target.Write(protectedBytes);
@@ -199,7 +199,7 @@ internal sealed class OutboundVault
         // overhead. The decoded value is checked again against the exact limit and wiped before
         // throwing.
         if (new FileInfo(path).Length > Limit(kind) + 4096) throw new DesktopFailure("outbound_too_large");
-        byte[] value = SessionVault.Protect(File.ReadAllBytes(path), newline: true, Purpose(owner, id, kind));
+        byte[] value = SessionVault.Protect(File.ReadAllBytes(path), unprotect: true, Purpose(owner, id, kind));
         if (value.Length > Limit(kind)) { Array.Clear(value); throw new DesktopFailure("outbound_too_large"); }
         return value;
     }

@@ -34,14 +34,14 @@ internal static class SessionVault
     internal static string? Load(string path, string purpose)
     {
         if (!System.IO.File.Exists(path)) return null;
-        var plain = Protect(System.IO.File.ReadAllBytes(path), newline: true, purpose);
+        var plain = Protect(System.IO.File.ReadAllBytes(path), unprotect: true, purpose);
         try { return Encoding.UTF8.GetString(plain); } finally { Array.Clear(plain); }
     }
 
     internal static void Store(string path, string purpose, string value)
     {
         var plain = Encoding.UTF8.GetBytes(value);
-        try { Replace(path, Protect(plain, newline: false, purpose)); }
+        try { Replace(path, Protect(plain, unprotect: false, purpose)); }
         finally { Array.Clear(plain); }
     }
 
@@ -58,13 +58,12 @@ internal static class SessionVault
 
     /// <summary>
     /// DPAPI for the current user with the purpose as entropy, so data protected for one purpose
-    /// cannot be read as another. Every caller names the direction newline: false protects, true
-    /// unprotects.
+    /// cannot be read as another. unprotect: false protects, true unprotects.
     /// </summary>
-    internal static byte[] Protect(byte[] value, bool newline, string purpose)
+    internal static byte[] Protect(byte[] value, bool unprotect, string purpose)
     {
         var entropy = Encoding.UTF8.GetBytes(purpose);
-        return newline
+        return unprotect
             ? ProtectedData.Unprotect(value, entropy, DataProtectionScope.CurrentUser)
             : ProtectedData.Protect(value, entropy, DataProtectionScope.CurrentUser);
     }
