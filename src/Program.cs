@@ -1,254 +1,270 @@
+using System.ComponentModel;
 using System.Diagnostics;
-using System.Globalization;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace Mail.Desktop;
 
-internal static class OrganizerFileExport
+internal static class Program
 {
-    internal static string Stamp(string value, DateTimeOffset now)
-    {
-        try
-        {
-            // Any parse or validation failure below is reported as export_session_changed. An
-            // expired cookie or one with no usable value ends the export in the same way as a
-            // changed session.
-            if (value == null || value.Length > 128 * 1024) throw new JsonException();
-            using JsonDocument session = JsonDocument.Parse(value);
-            using JsonDocument cookies = JsonDocument.Parse(session.RootElement.GetProperty("cookies").GetString()!);
-            var root = cookies.RootElement.GetProperty("__Host-jaltarel-mail-session");
-            string? secret = root.GetProperty("value").GetString();
-            if (secret is null || secret.Length is < 1 or > 16 * 1024 || secret.Any(c => c is '\r' or '\n' or ';'))
-                throw new JsonException();
-            // A missing or null expires field means no expiry. A field that is present but
-            // unparseable or already past counts as a failure.
-            if (root.TryGetProperty("expires", out var expires) && expires.ValueKind != JsonValueKind.Null &&
-                (!DateTimeOffset.TryParse(expires.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed) || parsed <= now))
-                throw new JsonException();
-            // The stamp is a hash of the cookie name and value, so it changes whenever the session
-            // cookie value changes.
-            return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("__Host-jaltarel-mail-session=" + secret)));
-        }
-        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or ArgumentException)
-        { throw new DesktopFailure("export_session_changed"); }
-    }
-    internal static string CurrentStamp() => Stamp(SessionVault.Read(), DateTimeOffset.UtcNow);
-    /// <summary>
-    /// An export is saved only under the session it began in, and only as a file in an existing
-    /// folder, written beside the target and moved over it.
-    /// </summary>
-    internal static object? Save(string? path, byte[] bytes, string? stamp)
-    {
-        if (stamp != CurrentStamp()) throw new DesktopFailure("export_session_changed");
-        if (path is null || !Path.IsPathFullyQualified(path) || Path.GetFileName(path).Length == 0 || !Directory.Exists(Path.GetDirectoryName(path)))
-            throw new DesktopFailure("export_file_invalid");
-        SessionVault.Replace(path, bytes);
-        return null;
-    }
-}
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int MessageBoxW(nint owner, string text, string title, uint flags);
 
-internal sealed class OutboundVault
-{
-    internal const int RawLimit = 25 * 1024 * 1024;
-    private const long Quota = 200L * 1024 * 1024;
-    private readonly string root;
-    internal OutboundVault(string? directory = null) => root = Path.GetFullPath(directory ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JALTAREL", "Mail", "Outbound"));
-    /// <summary>
-    /// The id must be a canonical lower-case "D" GUID that round-trips exactly. This keeps it safe
-    /// as a path segment and as part of the protection purpose.
-    /// </summary>
-    private static string Id(string value) => Guid.TryParseExact(value, "D", out var g) && g.ToString() == value
-        ? value : throw new DesktopFailure("outbound_reference_invalid");
-    private static int Limit(string kind) => kind switch { "raw" => RawLimit, "meta" => 64 * 1024,
-        "document" => 32 * 1024 * 1024, _ => throw new DesktopFailure("outbound_reference_invalid") };
-    private void Prepare()
+    public static async Task<int> Main(string[] args)
     {
-        // The root and every ancestor are rejected if they are reparse points. This keeps the ACL
-        // change and the file writes from following a link elsewhere.
-        for (DirectoryInfo? link = new(root); link != null; link = link.Parent)
-            if (link.Exists && link.Attributes.HasFlag(FileAttributes.ReparsePoint))
-                throw new DesktopFailure("outbound_storage_failed");
-        Directory.CreateDirectory(root);
-        var security = new DirectorySecurity();
-        // Inherited rules are removed and not copied, leaving the current user as the only allowed
-        // account.
-        security.SetAccessRuleProtection(true, false);
-        security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User!, FileSystemRights.FullControl,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-        new DirectoryInfo(root).SetAccessControl(security);
-    }
-    private FileStream Gate()
-    {
-        Prepare();
-        string path = Path.Combine(root, "outbound.lock");
-        CheckLink(path);
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
+        // On any platform other than Windows the program exits with 1 before reading arguments,
+        // because it relies on user32 and other Windows-only calls.
+        if (!OperatingSystem.IsWindows())
+            return 1;
+        // Service mode answers exactly one JSON request and then exits. Every outcome is written
+        // as one JSON line to stdout, and the exit code stays 0 even on failure, so the caller
+        // must read the response to learn the result.
+        if (args.SequenceEqual(["--service"]))
         {
+            using var responses = new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true };
             try
             {
-                // FileShare.None on the lock file makes this process and others take turns. An
-                // IOException is retried every 25 ms for up to 10 seconds, then propagates.
-                FileStream s = new(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                // If cleanup throws, the lock stream is disposed so the lock is not left held.
-                try { CleanTemporary(); return s; } catch { s.Dispose(); throw; }
-            }
-            catch (IOException) when (DateTime.UtcNow < deadline) { Thread.Sleep(25); }
-        }
-    }
-    private void CleanTemporary()
-    {
-        string stamp = Path.Combine(root, "cleanup.stamp");
-        CheckLink(stamp);
-        // Cleanup runs at most once a day, as tracked by the stamp file's write time. If any step
-        // fails, the stamp is not rewritten, so cleanup is retried on the next lock.
-        if (File.Exists(stamp) && File.GetLastWriteTimeUtc(stamp) > DateTime.UtcNow.AddDays(-1)) return;
-        try
-        {
-            foreach (string owner in Directory.EnumerateDirectories(root))
-            {
-                if (!Guid.TryParseExact(Path.GetFileName(owner), "D", out _) ||
-                    File.GetAttributes(owner).HasFlag(FileAttributes.ReparsePoint)) continue;
-                foreach (string temporary in Directory.EnumerateFiles(owner, "*.tmp"))
+                using var input = new StreamReader(Console.OpenStandardInput());
+                var raw = await DesktopRequests.Read(input) ?? throw new InvalidOperationException("Invalid service request.");
+                using var document = JsonDocument.Parse(raw);
+                var root = document.RootElement;
+                var action = root.GetProperty("action").GetString();
+                // Validation gets the action name and the raw request length, and it runs before
+                // any action is dispatched.
+                DesktopRequests.Validate(action, raw.Length);
+                // When "value" is absent it becomes a default JsonElement, so an action that reads
+                // it throws. That exception is reported as desktop_operation_failed.
+                var value = root.TryGetProperty("value", out var wrapped) ? wrapped : default;
+                object? result = action switch
                 {
-                    string name = Path.GetFileName(temporary);
-                    // Only names shaped like those WriteCore creates and older than a day are
-                    // deleted. Younger temporaries may belong to a write still in progress.
-                    if (!Regex.IsMatch(name, "^[a-f0-9-]{36}\\.(raw|meta|document)\\.dpapi\\.[a-f0-9]{32}\\.tmp$")) continue;
-                    if (File.GetLastWriteTimeUtc(temporary) >= DateTime.UtcNow.AddDays(-1)) continue;
-                    string full = Path.GetFullPath(temporary);
-                    if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                        throw new DesktopFailure("outbound_storage_failed");
-                    CheckLink(full); File.Delete(full);
-                }
+                    "environment-timezone" => DesktopEnvironment.TimeZoneId(),
+                    "session-read" => SessionVault.Read(),
+                    "session-write" => await ChangeSession(() => SessionVault.Write(value.GetString())),
+                    "session-clear" => await ChangeSession(SessionVault.Clear),
+                    "notes-notices-status" => await new NotesDesktopNotices(null, null, null).Status(value.GetProperty("owner").GetString()),
+                    "calendar-notices-status" => await new CalendarDesktopNotices(null, null, null).Status(value.GetProperty("owner").GetString()),
+                    "notes-notices-configure" => await new NotesDesktopNotices(null, null, null).Configure(value),
+                    "notes-notices-consume" => await new NotesDesktopNotices(null, null, null).Consume(),
+                    "notes-notices-refresh" => await new NotesDesktopNotices(null, null, null).Refresh(),
+                    "calendar-notices-enable" => await new CalendarDesktopNotices(null, null, null).SetEnabled(value.GetProperty("owner").GetString(), true),
+                    "calendar-notices-disable" => await new CalendarDesktopNotices(null, null, null).SetEnabled(value.GetProperty("owner").GetString(), false),
+                    "calendar-notices-consume" => await new CalendarDesktopNotices(null, null, null).Consume(),
+                    "calendar-preview-status" => await new CalendarDesktopNotices(null, null, null).Preview(value.GetProperty("owner").GetString()),
+                    "calendar-preview-enable" => await new CalendarDesktopNotices(null, null, null).Preview(value.GetProperty("owner").GetString(), true),
+                    "calendar-preview-disable" => await new CalendarDesktopNotices(null, null, null).Preview(value.GetProperty("owner").GetString(), false),
+                    "calendar-rule-pages" => CalendarRules.Pages(value),
+                    "export-stamp" => OrganizerFileExport.CurrentStamp(),
+                    "export-save" => SaveOrganizerExport(value),
+                    "signature-clipboard" => SignatureClipboard.Read(),
+                    "outbound-write" => WriteOutbound(value),
+                    "outbound-cas" => WriteOutbound(value, true),
+                    "outbound-read" => ReadOutbound(value),
+                    "outbound-list" => new OutboundVault().List(value.GetProperty("owner").GetString(), value.TryGetProperty("kind", out var kind) ? kind.GetString() : "meta"),
+                    "outbound-delete" => DeleteOutbound(value),
+                    "google-authorize" => await new GoogleDesktopOAuth().Authorize(value.GetProperty("owner").GetString(), value.GetProperty("address").GetString(),
+                        value.GetProperty("interactive").GetBoolean(), value.TryGetProperty("invalidToken", out var token) ? token.GetString() : null),
+                    "google-revoke" => await RevokeGoogle(value),
+                    "google-organizer-authorize" => await new GoogleDesktopOAuth(null, null, null, null, null, OrganizerPurpose(value)).Authorize(value.GetProperty("owner").GetString(), value.GetProperty("address").GetString(),
+                        value.GetProperty("interactive").GetBoolean(), value.TryGetProperty("invalidToken", out var organizerToken) ? organizerToken.GetString() : null),
+                    "google-organizer-forget" => await ForgetGoogleOrganizer(value),
+                    "google-accounts-read" => new GoogleVault().AccountsRead(value.GetProperty("owner").GetString()),
+                    "google-accounts-write" => WriteGoogleAccounts(value),
+                    "attachment-prepare" => new AttachmentFiles().Prepare(value.GetProperty("name").GetString(), value.GetProperty("bytes").GetInt64()),
+                    "attachment-open" => new AttachmentFiles().Open(value.GetString()),
+                    "link-open" => MailLinks.Open(value.GetString()),
+                    "passkey-create" => WindowsPasskeys.Create(value.GetString()),
+                    "passkey-get" => WindowsPasskeys.Get(value.GetString()),
+                    "update-check" => await DesktopUpdates.Check(value.GetInt32()),
+                    "update-install" => await DesktopUpdates.Install(),
+                    _ => throw new InvalidOperationException("Unknown desktop operation.")
+                };
+                await responses.WriteLineAsync(JsonSerializer.Serialize(new DesktopResponse<object?>(result)));
             }
-            File.WriteAllText(stamp, "");
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { Trace.TraceWarning("outbound_cleanup_pending ({0})", ex.GetType().Name); }
-    }
-    private static void CheckLink(string path)
-    {
-        if ((File.Exists(path) || Directory.Exists(path)) && File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint))
-            throw new DesktopFailure("outbound_storage_failed");
-    }
-    private string PathFor(string owner, string id, string kind)
-    {
-        owner = Id(owner); id = Id(id); Limit(kind);
-        string directory = Path.Combine(root, owner);
-        CheckLink(directory);
-        Directory.CreateDirectory(directory);
-        string path = Path.Combine(directory, id + "." + kind + ".dpapi");
-        CheckLink(path); return path;
-    }
-    private static string Purpose(string owner, string id, string kind) =>
-        "jaltarel-mail.outbound.v1|" + owner + "|" + id + "|" + kind;
-    private long Used() =>
-        Directory.EnumerateFiles(root, "*.dpapi*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint })
-            .Sum(path => new FileInfo(path).Length);
-    internal void Write(string owner, string id, string kind, byte[] bytes)
-    {
-        if (bytes.Length > Limit(kind)) throw new DesktopFailure("outbound_too_large");
-        using var _ = Gate();
-        WriteCore(owner, id, kind, bytes);
-    }
-    private void WriteCore(string owner, string id, string kind, byte[] bytes)
-    {
-        string path = PathFor(owner, id, kind);
-        // Quota counts every stored and temporary file except the one being replaced, plus 4096
-        // bytes of headroom for the protection overhead. Replacing a 10 MB file with 12 MB raises
-        // the projection by about 2 MB, not 12 MB.
-        long existing = File.Exists(path) ? new FileInfo(path).Length : 0, projected = Used() - existing + bytes.Length + 4096;
-        if (projected > Quota) throw new DesktopFailure("outbound_storage_full");
-        // The 1000-file cap per owner and kind applies only to new names, so rewriting an existing
-        // entry never fails on count.
-        if (!File.Exists(path) && Directory.EnumerateFiles(Path.GetDirectoryName(path)!, "*." + kind + ".dpapi").Take(1000).Count() >= 1000)
-            throw new DesktopFailure("outbound_storage_full");
-        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            byte[] protectedBytes = SessionVault.Protect(bytes, unprotect: false, Purpose(owner, id, kind));
-            using (FileStream target = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            catch (DesktopFailure failure)
             {
-                target.Write(protectedBytes);
-                target.Flush(flushToDisk: true);
+                // Only a DesktopFailure sends its own code to the caller. Any other exception is
+                // reduced to a generic code, so no exception detail is written to stdout.
+                await responses.WriteLineAsync(JsonSerializer.Serialize(new DesktopError<string>(failure.Code)));
             }
-            // The data is flushed to disk before the rename, so the target holds either the old or
-            // the complete new contents. The finally block deletes the temporary file only if the
-            // move did not happen.
-            File.Move(temporary, path, overwrite: true);
+            catch (Exception)
+            {
+                await responses.WriteLineAsync(JsonSerializer.Serialize(new DesktopError<string>("desktop_operation_failed")));
+            }
+            return 0;
         }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
-    }
-    internal byte[]? Read(string owner, string id, string kind)
-    {
-        using var _ = Gate();
-        return ReadCore(owner, id, kind);
-    }
-    private byte[]? ReadCore(string owner, string id, string kind)
-    {
-        string path = PathFor(owner, id, kind);
-        if (!File.Exists(path)) return null;
-        // Stored files may exceed the plaintext limit by at most 4096 bytes of protection
-        // overhead. The decoded value is checked again against the exact limit and wiped before
-        // throwing.
-        if (new FileInfo(path).Length > Limit(kind) + 4096) throw new DesktopFailure("outbound_too_large");
-        byte[] value = SessionVault.Protect(File.ReadAllBytes(path), unprotect: true, Purpose(owner, id, kind));
-        if (value.Length > Limit(kind)) { Array.Clear(value); throw new DesktopFailure("outbound_too_large"); }
-        return value;
-    }
-    internal bool CompareAndSwap(string owner, string id, string? expected, byte[] bytes, string kind = "meta")
-    {
-        if (bytes.Length > Limit(kind)) throw new DesktopFailure("outbound_too_large");
-        if (expected != null && !Regex.IsMatch(expected, "^[a-f0-9]{64}$"))
-            throw new DesktopFailure("outbound_reference_invalid");
-        using var _ = Gate();
-        byte[]? current = ReadCore(owner, id, kind);
         try
         {
-            // Any mismatch returns false: a stored value with no expected hash, a missing value
-            // with an expected hash, or a SHA-256 of the current plaintext that differs from the
-            // expected hex. Only then does the write go ahead, still under the same lock.
-            bool same = current == null ? expected == null
-                : expected != null && CryptographicOperations.FixedTimeEquals(SHA256.HashData(current), Convert.FromHexString(expected));
-            if (!same) return false;
-            WriteCore(owner, id, kind, bytes);
-            return true;
+            if (args.SequenceEqual(["--notes-worker-start"]))
+            {
+                await new NotesDesktopNotices().Restart();
+                return 0;
+            }
+            if (args.Length == 2 && args[0] == "--notes-worker")
+            {
+                await new NotesDesktopNotices().Run(args[1]);
+                return 0;
+            }
+            if (args.Length == 2 && args[0] == "--notes-activate")
+            {
+                await new NotesDesktopNotices().Activate(args[1]);
+                return 0;
+            }
+            if (args.SequenceEqual(["--calendar-worker-start"]))
+            {
+                await new CalendarDesktopNotices().Restart();
+                return 0;
+            }
+            if (args.Length == 2 && args[0] == "--calendar-worker")
+            {
+                await new CalendarDesktopNotices().Run(args[1]);
+                return 0;
+            }
+            if (args.Length == 2 && args[0] == "--calendar-activate")
+            {
+                await new CalendarDesktopNotices().Activate(args[1]);
+                return 0;
+            }
+            // When started with no arguments under this file name, the program launches the app
+            // instead of installing it.
+            if (args.Length == 0 && string.Equals(Path.GetFileName(Environment.ProcessPath), "jaltarel-mail.exe", StringComparison.OrdinalIgnoreCase))
+            {
+                DesktopUpdates.Launch();
+                return 0;
+            }
+
+            // The only install forms accepted are "--install" on its own or exactly "--install
+            // --quiet --no-launch". Any other unrecognised argument list exits with 2 and does
+            // nothing.
+            var silent = args.SequenceEqual(["--install", "--quiet", "--no-launch"]);
+            if (args.Length != 0 && !silent && !args.SequenceEqual(["--install"]))
+                return 2;
+            // Only the silent form skips the confirmation prompt. If the user declines, the
+            // program exits with 0 without installing.
+            if (!silent && MessageBoxW(0, "jaltarel - Mail für dieses Windows-Konto installieren oder aktualisieren?", "jaltarel - Mail", 36) != 6)
+                return 0;
+            await DesktopUpdates.Install(!silent);
+            return 0;
         }
-        finally { if (current != null) Array.Clear(current); }
-    }
-    internal string[] List(string owner, string kind = "meta")
-    {
-        owner = Id(owner); Limit(kind);
-        using var _ = Gate();
-        string directory = Path.Combine(root, owner);
-        CheckLink(directory);
-        if (!Directory.Exists(directory)) return Array.Empty<string>();
-        string suffix = "." + kind + ".dpapi";
-        string[] paths = Directory.EnumerateFiles(directory, "*" + suffix).ToArray();
-        if (paths.Length > 1000) throw new DesktopFailure("outbound_storage_full");
-        var values = new List<string>();
-        foreach (string path in paths)
+        catch (Exception)
         {
-            CheckLink(path);
-            string leaf = Path.GetFileName(path);
-            string candidate = leaf[..^suffix.Length];
-            // A malformed name in the directory fails the whole listing instead of being skipped.
-            if (!Regex.IsMatch(candidate, "^[a-f0-9-]{36}$")) throw new DesktopFailure("outbound_reference_invalid");
-            values.Add(Id(candidate));
+            // The error box appears only for an interactive install. Quiet runs and all worker or
+            // activation runs just exit with 1, so a background process never blocks on a dialog.
+            if (!args.Contains("--quiet") && !args.Any(arg => arg.StartsWith("--calendar-", StringComparison.Ordinal)
+                || arg.StartsWith("--notes-", StringComparison.Ordinal)))
+            {
+                _ = MessageBoxW(0,
+                    "Installation nicht abgeschlossen. Verbindung, Speicherplatz und Berechtigungen prüfen. Eine vorhandene Version bleibt erhalten.",
+                    "jaltarel - Mail", 16);
+            }
+            return 1;
         }
-        // Ordinal ordering gives a stable result regardless of enumeration order.
-        return values.Order(StringComparer.Ordinal).ToArray();
     }
-    internal void Delete(string owner, string id, string kind)
+
+    private static async Task<object?> ChangeSession(Func<object?> action)
     {
-        using var _ = Gate();
-        File.Delete(PathFor(owner, id, kind));
+        object? result;
+        // Both state locks are held while the session changes, so neither reminder store can act
+        // on a half-written session. They are always taken in the same order, calendar first and
+        // then notes.
+        await using (var guard = await new CalendarNoticeState().Lock("calendar-state"))
+        await using (var noteGuard = await new CalendarNoticeState(scope: "notes").Lock("calendar-state"))
+            result = action();
+        // Cleanup runs only after both locks are released. The notes and calendar cleanups are
+        // tried separately, so a failure in one does not skip the other or undo the session change
+        // that already happened. Only the listed failure types are logged; any other exception
+        // still reaches the caller.
+        try { await new NotesDesktopNotices().SessionChanged(); }
+        catch (Exception failure) when (failure is DesktopFailure or IOException or UnauthorizedAccessException or Win32Exception)
+        {
+            Trace.TraceWarning("Notes cleanup after session change failed: {0}", failure.GetType().Name);
+        }
+        try { await new CalendarDesktopNotices().SessionChanged(); }
+        catch (Exception failure) when (failure is DesktopFailure or IOException or UnauthorizedAccessException or Win32Exception)
+        {
+            Trace.TraceWarning("Calendar cleanup after session change failed: {0}", failure.GetType().Name);
+        }
+        return result;
+    }
+
+    private static object? SaveOrganizerExport(JsonElement value)
+    {
+        // 25_165_824 characters is 24 × 1024 × 1024. The length check runs before decoding, so an
+        // oversized string is never allocated as bytes. A null string also fails the pattern and
+        // is reported as export_file_invalid.
+        if (value.GetProperty("data").GetString() is not { Length: <= 25_165_824 } data)
+            throw new DesktopFailure("export_file_invalid");
+        var bytes = Convert.FromBase64String(data);
+        try { return OrganizerFileExport.Save(value.GetProperty("path").GetString(), bytes, value.GetProperty("stamp").GetString()); }
+        finally { Array.Clear(bytes); }
+    }
+
+    private static async Task<object?> RevokeGoogle(JsonElement value)
+    {
+        await new GoogleDesktopOAuth().Revoke(value.GetProperty("owner").GetString(), value.GetProperty("address").GetString());
+        return null;
+    }
+
+    private static string OrganizerPurpose(JsonElement value)
+    {
+        var purpose = value.GetProperty("purpose").GetString();
+        // Only "calendar" and "contacts" are accepted. Any other value, including null, is
+        // rejected before any OAuth object is built.
+        return purpose is "calendar" or "contacts" ? purpose : throw new DesktopFailure("invalid_google_purpose");
+    }
+
+    private static async Task<object?> ForgetGoogleOrganizer(JsonElement value)
+    {
+        await new GoogleDesktopOAuth(null, null, null, null, null, OrganizerPurpose(value)).ForgetOrganizer(
+            value.GetProperty("owner").GetString(), value.GetProperty("address").GetString());
+        return null;
+    }
+
+    private static object? WriteOutbound(JsonElement value, bool compare = false)
+    {
+        var data = value.GetProperty("data").GetString() ?? throw new DesktopFailure("outbound_reference_invalid");
+        // The limit is on base64 text, 46_137_344 = 44 × 1024 × 1024 characters, which decodes to
+        // at most about 33 MiB.
+        if (data.Length > 46_137_344) throw new DesktopFailure("outbound_too_large");
+        // The payload arrives as unpadded base64url, so '-' and '_' are mapped back and '='
+        // restored to the next multiple of four before decoding. For example, 22 characters become
+        // (22 + 3) / 4 * 4 = 24, so two '=' are appended.
+        var encrypted = Convert.FromBase64String(data.Replace('-', '+').Replace('_', '/').PadRight((data.Length + 3) / 4 * 4, '='));
+        try
+        {
+            var owner = value.GetProperty("owner").GetString();
+            var handle = value.GetProperty("id").GetString();
+            var vault = new OutboundVault();
+            // A plain write returns null. The compare-and-swap form returns the vault's result,
+            // and when no kind is given it uses "meta", the same default as outbound-list.
+            if (!compare)
+                vault.Write(owner, handle, value.GetProperty("kind").GetString(), encrypted);
+            else return vault.CompareAndSwap(owner, handle, value.GetProperty("expected").GetString(), encrypted,
+                value.TryGetProperty("kind", out var kind) ? kind.GetString() : "meta");
+        }
+        finally { Array.Clear(encrypted); }
+        return null;
+    }
+
+    private static object? ReadOutbound(JsonElement value)
+    {
+        var encrypted = new OutboundVault().Read(value.GetProperty("owner").GetString(), value.GetProperty("id").GetString(), value.GetProperty("kind").GetString());
+        if (encrypted is null) return null;
+        // The reverse of the decoding in WriteOutbound: standard base64 is turned into base64url
+        // and the '=' padding is stripped, so the caller gets the same form it writes.
+        try { return Convert.ToBase64String(encrypted).Replace('+', '-').Replace('/', '_').TrimEnd('='); }
+        finally { Array.Clear(encrypted); }
+    }
+
+    private static object? DeleteOutbound(JsonElement value)
+    {
+        new OutboundVault().Delete(value.GetProperty("owner").GetString(), value.GetProperty("id").GetString(), value.GetProperty("kind").GetString());
+        return null;
+    }
+
+    private static object? WriteGoogleAccounts(JsonElement value)
+    {
+        new GoogleVault().AccountsWrite(value.GetProperty("owner").GetString(), value.GetProperty("value").GetString());
+        return null;
     }
 }
