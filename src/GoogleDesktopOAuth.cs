@@ -152,11 +152,11 @@ internal sealed class GoogleDesktopOAuth
         // The token endpoint may omit refresh_token and scope on refresh, so the previous grant's
         // values are carried over; on a first exchange there is no previous grant and an empty
         // refresh token fails the check below.
-        var access = Value(root, "access_token"); var refresh = Value(root, "refresh_token"); var token = Value(root, "scope"); if (refresh.Length == 0) refresh = previous?.Refresh ?? ""; if (token.Length == 0) token = previous?.GrantedScope ?? "";
+        var access = Value(root, "access_token"); var refresh = Value(root, "refresh_token"); var scope = Value(root, "scope"); if (refresh.Length == 0) refresh = previous?.Refresh ?? ""; if (scope.Length == 0) scope = previous?.GrantedScope ?? "";
         // expires_in must be 1 to 86400 seconds, and the granted scope must still satisfy the
         // profile; otherwise nothing is stored.
-        if (access.Length is < 1 or > 16384 || refresh.Length is < 1 or > 16384 || Value(root, "token_type") != "Bearer" || !profile.Granted(token) || !root.TryGetProperty("expires_in", out var expiresProperty) || !expiresProperty.TryGetInt64(out var seconds) || seconds is < 1 or > 86400) throw new DesktopFailure("google_grant_incomplete");
-        return new Grant(address, clientId, access, refresh, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds, token);
+        if (access.Length is < 1 or > 16384 || refresh.Length is < 1 or > 16384 || Value(root, "token_type") != "Bearer" || !profile.Granted(scope) || !root.TryGetProperty("expires_in", out var expiresProperty) || !expiresProperty.TryGetInt64(out var seconds) || seconds is < 1 or > 86400) throw new DesktopFailure("google_grant_incomplete");
+        return new Grant(address, clientId, access, refresh, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds, scope);
     }
 
     internal async Task Revoke(string owner, string address)

@@ -164,7 +164,7 @@ internal async Task Run(string epoch){
 		if(clock()>=next||state!.Heartbeat==null){
 			try{await Sweep(state,mail,notes,t=>CalendarToast.Invoke("show",CalendarToast.Xml("jaltarel-mail-notes://open/"+epoch+"/"+t.Key,"Notes-Erinnerung","Eine Erinnerung in jaltarel Notes ist fällig."),t.Key,"notes"));}
 			catch(Exception e) when(e is DesktopFailure or HttpRequestException or OperationCanceledException or IOException or JsonException or FormatException or InvalidOperationException or KeyNotFoundException){
-				var issue=e is DesktopFailure expected?expected.Code:"notes_reminder_fetch_failed";
+				var issue=e is DesktopFailure failure?failure.Code:"notes_reminder_fetch_failed";
 				// These two failures mean the link can no longer work, so the feature is switched
 				// off instead of retried.
 				if(issue is "calendar_session_changed" or "notes_login_required"){await Disable();break;}

@@ -68,15 +68,15 @@ sealed class NotesNoticeApi : IDisposable {
     if (notes.ValueKind != JsonValueKind.Array ||
         notes.GetArrayLength() > 5000)
       throw new DesktopFailure("notes_response_invalid");
-    var owners = new HashSet<string>();
+    var ids = new HashSet<string>();
     var due = new List<NotesDue>();
     foreach (JsonElement note in notes.EnumerateArray()) {
-      string owner = GoogleVault.Owner(note.GetProperty("id").GetString());
-      // Two notes mapping to the same owner reject the whole board rather than keeping either one.
-      if (!owners.Add(owner))
+      string id = GoogleVault.Owner(note.GetProperty("id").GetString());
+      // Two notes with the same id reject the whole board rather than keeping either one.
+      if (!ids.Add(id))
         throw new DesktopFailure("notes_response_invalid");
       JsonElement value = note.GetProperty("reminderAt");
-      // A null reminder means the note has no due time; it is skipped but its owner still counts
+      // A null reminder means the note has no due time; it is skipped but its id still counts
       // toward duplicates.
       if (value.ValueKind == JsonValueKind.Null)
         continue;
@@ -89,7 +89,7 @@ sealed class NotesNoticeApi : IDisposable {
           when.ToUnixTimeMilliseconds() is
             < 0 or > 7_258_118_400_000)
         throw new DesktopFailure("notes_response_invalid");
-      due.Add(new NotesDue(owner, when.ToUniversalTime()));
+      due.Add(new NotesDue(id, when.ToUniversalTime()));
     }
     return due;
   }
