@@ -13,7 +13,7 @@ internal sealed partial class CalendarNoticeApi : IDisposable
     /// Redirects and the handler's own cookie store are off, so the session cookie is only sent to
     /// the fixed host by the explicit header in Get.
     /// </summary>
-    internal CalendarNoticeApi(HttpMessageHandler? handler = null, Func<string>? readSession = null){ var h = handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }; http = new HttpClient(h){ Timeout = TimeSpan.FromSeconds(20) }; this.readSession = readSession ?? SessionVault.Read; }
+    internal CalendarNoticeApi(HttpMessageHandler? handler = null, Func<string>? readSession = null){ http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }){ Timeout = TimeSpan.FromSeconds(20) }; this.readSession = readSession ?? SessionVault.Read; }
     private string Cookie(string stamp)
     {
         var fresh = readSession();

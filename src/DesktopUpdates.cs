@@ -55,8 +55,7 @@ internal static partial class DesktopUpdates
         // Every field is checked after the signature, so even a correctly signed payload must name
         // the exact download URL for its version and build and must list both executables.
         if (!VersionPattern().IsMatch(release.Version) || release.BuildNumber <= 0
-        ||
-            release.Bytes is < 1 or > ApplicationArchiveMaximumBytes
+        || release.Bytes is < 1 or > ApplicationArchiveMaximumBytes
         || release.Sha256.Length != 64
         || release.Url != $"{Base}/releases/{release.Version}/{release.BuildNumber}/client.zip"
         || release.Files.Count is < FileMinimum or > FileMaximum
@@ -190,12 +189,12 @@ internal static partial class DesktopUpdates
         Shortcut();
         // Worker restarts happen after current.json is switched, and their failures are only
         // logged, so a verified install still counts as installed.
-        try { await new CalendarDesktopNotices(null!, null!, null!).Restart(); }
+        try { await new CalendarDesktopNotices(null, null, null).Restart(); }
         catch (Exception ex) when (ex is DesktopFailure or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             Trace.TraceWarning("Calendar worker restart failed after verified update: {0}", ex.GetType().Name);
         }
-        try { await new NotesDesktopNotices(null!, null!, null!).Restart(); }
+        try { await new NotesDesktopNotices(null, null, null).Restart(); }
         catch (Exception ex) when (ex is DesktopFailure or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             Trace.TraceWarning("Notes worker restart failed after verified update: {0}", ex.GetType().Name);
