@@ -41,7 +41,7 @@ internal static class CalendarRules {
         var queries = request.GetProperty("queries"); if (queries.ValueKind != JsonValueKind.Array || queries.GetArrayLength() is < 1 or > 32) throw Invalid();
         // Each query fails on its own: a bad one gives an error entry in its slot, and the others
         // still return results.
-        return [.. queries.EnumerateArray().Select(query => { try { return (object)Page(query); } catch (DesktopFailure failure) { return Failure(failure.Code); } catch (ArgumentException) { return Failure("calendar_rule_invalid"); } catch (FormatException) { return Failure("calendar_rule_invalid"); } catch (InvalidOperationException) { return Failure("calendar_rule_too_complex"); } catch (EvaluationLimitExceededException) { return Failure("calendar_rule_too_complex"); } })];
+        return [.. queries.EnumerateArray().Select(query => { try { return Page(query); } catch (DesktopFailure failure) { return Failure(failure.Code); } catch (ArgumentException) { return Failure("calendar_rule_invalid"); } catch (FormatException) { return Failure("calendar_rule_invalid"); } catch (InvalidOperationException) { return Failure("calendar_rule_too_complex"); } catch (EvaluationLimitExceededException) { return Failure("calendar_rule_too_complex"); } })];
     }
     private static object Failure(string code) => new { starts = Array.Empty<string>(), more = false, error = code };
     private static object Page(JsonElement input) {
